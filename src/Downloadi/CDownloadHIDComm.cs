@@ -26,7 +26,7 @@ namespace Priteren.Downloadi
             m_rxBuffer = new byte[RX_BUFFER_SIZE];
         }
 
-        protected void OnWndProc(ref System.Windows.Forms.Message msg)
+        protected override void OnWndProc(ref System.Windows.Forms.Message msg)
         {
             if (msg.Msg != WM_DEVICECHANGE)
                 return;
