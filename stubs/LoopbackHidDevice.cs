@@ -12,9 +12,7 @@ namespace Stubs
     {
         private readonly List<Device> m_devices = new List<Device>();
 
-        /// <summary>
-        /// Makes a new list HidSharp's DeviceList.Local, whose setter is private.
-        /// </summary>
+        // DeviceList.Local has a private setter.
         public static LoopbackDeviceList Install()
         {
             LoopbackDeviceList list = new LoopbackDeviceList();
