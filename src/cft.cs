@@ -83,13 +83,13 @@ namespace Priteren
             try
             {
                 lpBytesReturned = 0;
-                int m_ind = m_downloadHIDCommbufferIndex[ftHandle];
+                int index = m_downloadHIDCommbufferIndex[ftHandle];
                 while (lpBytesReturned < nBufferSize)
                 {
                     // The index starts at RX_BUFFER_SIZE after open and purge, so the first read
                     // always fetches a fresh report; bytes left over from a report are served
                     // before the device is read again.
-                    if (m_ind >= m_downloadHIDCommList[ftHandle].RX_BUFFER_SIZE)
+                    if (index >= m_downloadHIDCommList[ftHandle].RX_BUFFER_SIZE)
                     {
                         byte[] new_buff = m_downloadHIDCommbuffer[ftHandle];
                         // A short or failed report ends the loop, so the caller gets only the
@@ -97,15 +97,15 @@ namespace Priteren
                         if (m_downloadHIDCommList[ftHandle].readFromDevice(ref new_buff, 0, m_downloadHIDCommList[ftHandle].RX_BUFFER_SIZE) != m_downloadHIDCommList[ftHandle].RX_BUFFER_SIZE)
                             break;
                         m_downloadHIDCommbuffer[ftHandle] = new_buff;
-                        m_ind = 0;
+                        index = 0;
                     }
-                    lpBuffer[lpBytesReturned] = m_downloadHIDCommbuffer[ftHandle][m_ind];
+                    lpBuffer[lpBytesReturned] = m_downloadHIDCommbuffer[ftHandle][index];
                     lpBytesReturned++;
-                    m_ind++;
+                    index++;
                 }
                 // Saving the index keeps unread bytes of the current report for the next call,
                 // e.g. a 64-byte report read 10 at a time is consumed over seven calls.
-                m_downloadHIDCommbufferIndex[ftHandle] = m_ind;
+                m_downloadHIDCommbufferIndex[ftHandle] = index;
 
                 result = (lpBytesReturned > 0) ? _FT_STATUS.FT_OK : _FT_STATUS.FT_IO_ERROR;
             }
