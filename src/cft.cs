@@ -160,7 +160,7 @@ namespace Priteren
                 m_downloadHIDCommList[ftHandle].Purge();
                 // Marking the buffer as used up drops any cached report bytes along with those
                 // drained from the device; the mask is not looked at.
-                m_downloadHIDCommbufferIndex[ftHandle] = (int)m_downloadHIDCommList[ftHandle].RX_BUFFER_SIZE;
+                m_downloadHIDCommbufferIndex[ftHandle] = m_downloadHIDCommList[ftHandle].RX_BUFFER_SIZE;
                 result = _FT_STATUS.FT_OK;
             }
             catch (Exception)
